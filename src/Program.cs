@@ -27,7 +27,7 @@ static class Program
         // mutex already created, sets the auto-reset event and exits, and the running instance
         // picks that signal up on its next timer tick.
         using (EventWaitHandle wake = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\EthernetSpeedTray_Show_f04fe274"))
-        using (Mutex one = new Mutex(true, @"Local\EthernetSpeedTray_f04fe274", out bool created))
+        using (Mutex instance = new Mutex(true, @"Local\EthernetSpeedTray_f04fe274", out bool created))
         {
             // The Run entry always adds --startup, so a launch at sign-in stays hidden in the
             // tray, while a manual launch opens the window.
@@ -62,7 +62,7 @@ sealed class MonitorContext : ApplicationContext
     /// Last speed seen for each adapter id, used only to detect a drop from gigabit; it is never
     /// cleared, so an adapter that goes away and comes back is still compared with its old value.
     /// </summary>
-    readonly Dictionary<string, long> last = new Dictionary<string, long>();
+    readonly Dictionary<string, long> lastSpeed = new Dictionary<string, long>();
     NetworkInterface[] adapters = new NetworkInterface[0];
     /// <summary>
     /// selected is the user's saved adapter id, or null for automatic; active is the adapter last
@@ -221,8 +221,8 @@ sealed class MonitorContext : ApplicationContext
         // The first reading for an id has no previous value and never counts as a drop; for
         // example 1000000000 followed by 100000000 returns true, while 100000000 followed by
         // 10000000 returns false.
-        bool dropped = last.TryGetValue(id, out long previous) && previous >= 1000000000 && speed < 1000000000;
-        last[id] = speed;
+        bool dropped = lastSpeed.TryGetValue(id, out long previous) && previous >= 1000000000 && speed < 1000000000;
+        lastSpeed[id] = speed;
         return dropped;
     }
     void Display(Icon icon, string text, string tooltip = null)
@@ -305,21 +305,21 @@ sealed class MonitorContext : ApplicationContext
                 headingFonts[dpi] = new Font(bodyFonts[dpi], FontStyle.Bold);
             }
             // Converts a size designed at 96 DPI, so at 144 DPI the 470 pixel column becomes 705.
-            Func<int,int> side = value => (int)Math.Round(value * dpi / 96.0);
+            Func<int,int> scale = value => (int)Math.Round(value * dpi / 96.0);
             window.SuspendLayout(); layout.SuspendLayout(); window.Font = bodyFonts[dpi];
-            layout.ColumnStyles[0].Width = side(470);
-            layout.Padding = new Padding(side(20), side(16), side(20), side(16));
+            layout.ColumnStyles[0].Width = scale(470);
+            layout.Padding = new Padding(scale(20), scale(16), scale(20), scale(16));
             // Every control gets the same margin first; the headings, startup box and language
             // label then override theirs below.
-            foreach (Control control in layout.Controls) control.Margin = new Padding(side(3));
-            statusPanel.Padding = new Padding(side(8));
-            windowStatus.MaximumSize = new Size(side(426), 0);
-            logo.Size = new Size(side(180), side(48));
+            foreach (Control control in layout.Controls) control.Margin = new Padding(scale(3));
+            statusPanel.Padding = new Padding(scale(8));
+            windowStatus.MaximumSize = new Size(scale(426), 0);
+            logo.Size = new Size(scale(180), scale(48));
             foreach (Label heading in new[] { statusTitle, settingsTitle, aboutTitle }) {
-                heading.Font = headingFonts[dpi]; heading.Margin = new Padding(side(3), heading == statusTitle ? 0 : side(16), side(3), side(7));
+                heading.Font = headingFonts[dpi]; heading.Margin = new Padding(scale(3), heading == statusTitle ? 0 : scale(16), scale(3), scale(7));
             }
-            startupBox.Margin = new Padding(side(3), side(10), side(3), side(8));
-            languageLabel.Margin = new Padding(side(3), side(8), side(3), 0);
+            startupBox.Margin = new Padding(scale(3), scale(10), scale(3), scale(8));
+            languageLabel.Margin = new Padding(scale(3), scale(8), scale(3), 0);
             layout.ResumeLayout(true); window.ResumeLayout(true);
         };
         foreach (string[] row in InterfaceText.Languages) languageBox.Items.Add(row[0]);
