@@ -135,7 +135,7 @@ sealed class MonitorContext : ApplicationContext
             // Only access and I/O failures are handled; they leave the box indeterminate and
             // disabled, and a message is shown only when the user clicked, not on the silent
             // checks at startup and window open.
-            if (!(exception is UnauthorizedAccessException || exception is System.Security.SecurityException || exception is System.IO.IOException)) throw;
+            if (!SettingsError(exception)) throw;
             startupBox.CheckState = CheckState.Indeterminate;
             startupBox.Enabled = false;
             if (toggle) Warn(Caption.StartupError, exception);
@@ -247,7 +247,7 @@ sealed class MonitorContext : ApplicationContext
     static ComboBox MakeCombo() => new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Top };
     string T(Caption key) => InterfaceText.Languages[language][(int)key];
     void Warn(Caption key, Exception ex) => MessageBox.Show(T(key) + Environment.NewLine + ex.Message, T(Caption.Product), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-    static bool SettingsError(Exception exception) => exception is UnauthorizedAccessException || exception is System.Security.SecurityException || exception is System.IO.IOException;
+    static bool SettingsError(Exception exception) => exception is UnauthorizedAccessException || exception is System.Security.SecurityException || exception is IOException;
     void SavePreference(string name, string value)
     {
         try
@@ -264,7 +264,7 @@ sealed class MonitorContext : ApplicationContext
     {
         // The saved language is found by its name in column 0 of each language row; a missing key,
         // an unknown name or no saved value gives index 0.
-        try { using RegistryKey key = Registry.CurrentUser.OpenSubKey(Preferences); if (key != null) { selected = key.GetValue("Adapter") as string; string saved = key.GetValue("Language") as string; language = Math.Max(0, Array.FindIndex(InterfaceText.Languages, row => row[0] == saved)); } }
+        try { using RegistryKey key = Registry.CurrentUser.OpenSubKey(Preferences); if (key != null) { selected = key.GetValue("Adapter") as string; string saved = key.GetValue("Language") as string; language = Math.Max(0, Array.FindIndex(InterfaceText.Languages, row => row[(int)Caption.NativeName] == saved)); } }
         catch (Exception exception) { if (!SettingsError(exception)) throw; }
         window.Font = SystemFonts.MessageBoxFont;
         // Scaling is done by hand in ApplyDpi, so automatic scaling is turned off to stop sizes
@@ -322,7 +322,7 @@ sealed class MonitorContext : ApplicationContext
             languageLabel.Margin = new Padding(scale(3), scale(8), scale(3), 0);
             layout.ResumeLayout(true); window.ResumeLayout(true);
         };
-        foreach (string[] row in InterfaceText.Languages) languageBox.Items.Add(row[0]);
+        foreach (string[] row in InterfaceText.Languages) languageBox.Items.Add(row[(int)Caption.NativeName]);
         languageBox.SelectedIndex = language;
         // The language is saved by its native name rather than its index, which is the same text
         // InitializeWindow matches on the next start.
