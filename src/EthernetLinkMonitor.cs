@@ -7,10 +7,8 @@
  */
 using System;
 using System.Drawing;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 #region Localisable strings
 // All languages use the same command identifiers in the same order as Caption.
